@@ -39,9 +39,9 @@ namespace GarreLix.WebPages
             {
                 if (lang.ToLower() == "zh-cn" || lang.ToLower() == "zh-hans" || lang.ToLower() == "zh-chs")
                 {
-                    string dir = file.Substring(0, file.LastIndexOf('\\'));
-                    if (File.Exists(dir + "\\zh-cn\\" + fileName))
-                        file = dir + "\\zh-cn\\" + fileName;
+                    string dir = file.Substring(0, file.LastIndexOf(Path.DirectorySeparatorChar));
+                    if (File.Exists(Path.Combine(dir, "zh-cn", fileName)))
+                        file = Path.Combine(dir, "zh-cn", fileName);
                 }
             }
             DateTime lastModified = DateTime.Parse(new FileInfo(file).LastWriteTimeUtc.ToString("r")).ToUniversalTime();
