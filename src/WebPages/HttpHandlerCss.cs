@@ -7,7 +7,8 @@ namespace GarreLix.WebPages
 {
     public class HttpHandlerCss : IHttpHandler, System.Web.SessionState.IRequiresSessionState
     {
-        private MD5 md5 = null;
+        [ThreadStatic]
+        private static MD5 md5;
 
         public bool IsReusable
         {
