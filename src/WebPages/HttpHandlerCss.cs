@@ -26,8 +26,6 @@ namespace GarreLix.WebPages
                 return;
             }
 
-            string rawurl = context.Request.RawUrl;
-            HttpRequest request = context.Request;
             DateTime lastModifiedSince = String.IsNullOrEmpty(context.Request.Headers["If-Modified-Since"]) ?
                 DateTime.MinValue : (DateTime.Parse(context.Request.Headers["If-Modified-Since"]).ToUniversalTime());
             string clientEtag = (String.IsNullOrEmpty(context.Request.Headers["If-None-Match"]) ?
